@@ -176,7 +176,7 @@ namespace MobileDeviceManager.ViewModels
 
                     if (muxDevice.ConnectionType == ConnectionMedium.USB)
                     {
-                        device.WifiEnabled = true;
+                        device.WifiEnabled = device.CheckIfWifiEnabled(muxDevice, _helper);
                     }
                 }
             }
