@@ -32,6 +32,9 @@ namespace MobileConnector.Apple.USBMUXD
             return (ushort)IPAddress.HostToNetworkOrder((short)port);
         }
 
+        /// <summary>
+        /// Writes a usbmuxd message with the given tag.
+        /// </summary>
         public static void WriteMux(Stream stream, NSDictionary message, uint tag)
         {
             var body = Encoding.UTF8.GetBytes(message.ToXmlPropertyList());
@@ -44,6 +47,9 @@ namespace MobileConnector.Apple.USBMUXD
             stream.Write(body);
         }
 
+        /// <summary>
+        /// Reads a usbmuxd message and its tag.
+        /// </summary>
         public static NSDictionary ReadMux(Stream stream, out uint tag)
         {
             var header = new byte[16];
@@ -52,6 +58,9 @@ namespace MobileConnector.Apple.USBMUXD
             return ReadPlist(stream, BinaryPrimitives.ReadUInt32LittleEndian(header) - (uint)header.Length);
         }
 
+        /// <summary>
+        /// Writes a lockdown message.
+        /// </summary>
         public static void WriteLockdown(Stream stream, NSDictionary message)
         {
             var body = Encoding.UTF8.GetBytes(message.ToXmlPropertyList());
@@ -61,6 +70,9 @@ namespace MobileConnector.Apple.USBMUXD
             stream.Write(body);
         }
 
+        /// <summary>
+        /// Reads a lockdown message.
+        /// </summary>
         public static NSDictionary ReadLockdown(Stream stream)
         {
             var header = new byte[4];
