@@ -1,6 +1,6 @@
 // Replacement of MobileConnector's AppleHelper, written from Mobile Device Manager's calls; not the maker's code.
 // It talks to usbmuxd over TCP and, through it, to each device's lockdown service. It starts no TLS session
-// (StartSession): it reads and sets lockdown values in the clear, as a device's lockdown stand-in answers them.
+// (StartSession): it reads and sets lockdown values in the clear.
 using Claunia.PropertyList;
 using MobileConnector.Apple.Enums;
 using MobileConnector.Apple.USBMUXD;
