@@ -132,9 +132,9 @@ namespace MobileDeviceManager.ViewModels
         {
             LogInfo("Scanning for available devices");
 
-            foreach (var muxDevices in _helper.TryListDevices())
+            foreach (var muxDevice in _helper.TryListDevices())
             {
-                var device = new DeviceHandler() { UDID = muxDevices.SerialNumber };
+                var device = new DeviceHandler() { UDID = muxDevice.SerialNumber };
                 await HandleDevice(device);
             }
             foreach (var device in Devices)
