@@ -9,7 +9,6 @@ namespace SharedUtilities
 
             var stopInfo = new ProcessStartInfo("net")
             {
-                FileName = "net",
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -19,7 +18,6 @@ namespace SharedUtilities
             };
             var startInfo = new ProcessStartInfo("net")
             {
-                FileName = "net",
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
