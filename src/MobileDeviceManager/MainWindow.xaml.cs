@@ -17,7 +17,7 @@ namespace MobileDeviceManager
             InitializeComponent();
             (InfoLV.ItemsSource as INotifyCollectionChanged).CollectionChanged += (s, e) =>
             {
-                if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
+                if (e.Action == NotifyCollectionChangedAction.Add)
                 {
                     InfoLV.ScrollIntoView(InfoLV.Items[InfoLV.Items.Count - 1]);
                 }
