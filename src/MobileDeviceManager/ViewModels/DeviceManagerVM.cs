@@ -72,8 +72,8 @@ namespace MobileDeviceManager.ViewModels
                 {
                     continue;
                 }
-                string? udid = match.Groups[1]?.Value;
-                if (udid == null || string.IsNullOrEmpty(udid))
+                string? udid = match.Groups[1].Value;
+                if (string.IsNullOrEmpty(udid))
                 {
                     continue;
                 }
